@@ -186,6 +186,12 @@ public static class CmakeIntegration
                 libraries.AddRange(pkg.Manifest.Build.Libs);
             }
 
+            // Linking the targets of the package's own installed dependencies lets its sources see their headers.
+            var dependencyTargets = pkg.Manifest.Dependencies.Keys.Where(d => packages.Any(p => p.Name == d)).ToList();
+            if (dependencyTargets.Count > 0)
+                sb.AppendLine($"target_link_libraries({targetName} {linkVisibility} "
+                    + string.Join(" ", dependencyTargets.Select(d => $"dotpm::{d}")) + ")");
+
             sb.AppendLine($"set(dotpm_{pkg.Name}_VERSION \"{pkg.Manifest.Version}\")");
             sb.AppendLine();
         }

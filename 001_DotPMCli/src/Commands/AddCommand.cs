@@ -1,5 +1,6 @@
 using DotPM.Core.Api;
 using DotPM.Core.Manifest;
+using DotPM.Core.Versioning;
 using DotPM.Cli.Config;
 using Spectre.Console;
 using Spectre.Console.Cli;
@@ -46,9 +47,11 @@ public sealed class AddCommand : AsyncCommand<AddSettings>
                 return 1;
             }
 
-            // MaxBy compares Version as a plain string, so this picks the highest version in
-            // ordinal order; for example "1.10.0" sorts below "1.9.0".
-            PackageVersionSummary? latest = detail.Versions.Where(v => !v.Yanked).MaxBy(v => v.Version);
+            // The highest version by SemVer, so "1.10.0" sorts above "1.9.0"; as in the resolver,
+            // yanked versions and those that don't parse are left out.
+            PackageVersionSummary? latest = detail.Versions
+                .Where(v => !v.Yanked && SemVer.TryParse(v.Version, out _))
+                .MaxBy(v => SemVer.Parse(v.Version));
             if (latest is null)
             {
                 AnsiConsole.MarkupLine($"[red]Package '{name}' has no versions that are not yanked.[/]");

@@ -25,21 +25,19 @@ public sealed class InfoCommand : AsyncCommand<InfoSettings>
             return 1;
         }
 
-        // Registry-supplied text is interpolated straight into Spectre markup, so square brackets
-        // in it are read as markup.
-        AnsiConsole.MarkupLine($"[bold]{detail.Name}[/]{(detail.Description is null ? "" : $" - {detail.Description}")}");
-        if (detail.License is not null) AnsiConsole.MarkupLine($"License: {detail.License}");
-        if (detail.Repository is not null) AnsiConsole.MarkupLine($"Repository: {detail.Repository}");
-        if (detail.Homepage is not null) AnsiConsole.MarkupLine($"Homepage: {detail.Homepage}");
-        if (detail.Authors.Count > 0) AnsiConsole.MarkupLine($"Authors: {string.Join(", ", detail.Authors)}");
-        if (detail.Keywords.Count > 0) AnsiConsole.MarkupLine($"Keywords: {string.Join(", ", detail.Keywords)}");
-        if (detail.OwnerLogin is not null) AnsiConsole.MarkupLine($"Owner: {detail.OwnerLogin}");
+        AnsiConsole.MarkupLine($"[bold]{Markup.Escape(detail.Name)}[/]{(detail.Description is null ? "" : $" - {Markup.Escape(detail.Description)}")}");
+        if (detail.License is not null) AnsiConsole.MarkupLine($"License: {Markup.Escape(detail.License)}");
+        if (detail.Repository is not null) AnsiConsole.MarkupLine($"Repository: {Markup.Escape(detail.Repository)}");
+        if (detail.Homepage is not null) AnsiConsole.MarkupLine($"Homepage: {Markup.Escape(detail.Homepage)}");
+        if (detail.Authors.Count > 0) AnsiConsole.MarkupLine($"Authors: {Markup.Escape(string.Join(", ", detail.Authors))}");
+        if (detail.Keywords.Count > 0) AnsiConsole.MarkupLine($"Keywords: {Markup.Escape(string.Join(", ", detail.Keywords))}");
+        if (detail.OwnerLogin is not null) AnsiConsole.MarkupLine($"Owner: {Markup.Escape(detail.OwnerLogin)}");
 
         var table = new Table().AddColumns("Version", "Published", "Downloads", "Yanked");
         // Sorted newest first by publish instant, converting first so versions published with
         // different offsets still order correctly.
         foreach (DotPM.Core.Api.PackageVersionSummary v in detail.Versions.OrderByDescending(v => v.PublishedAt.ToInstant()))
-            table.AddRow(v.Version, v.PublishedAt.ToString(), v.Downloads.ToString(), v.Yanked ? "[red]yes[/]" : "");
+            table.AddRow(Markup.Escape(v.Version), v.PublishedAt.ToString(), v.Downloads.ToString(), v.Yanked ? "[red]yes[/]" : "");
         AnsiConsole.Write(table);
 
         return 0;

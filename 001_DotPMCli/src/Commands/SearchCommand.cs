@@ -28,7 +28,7 @@ public sealed class SearchCommand : AsyncCommand<SearchSettings>
         foreach (var package in result.Packages)
         {
             // A null description becomes an empty cell.
-            table.AddRow(package.Name, package.LatestVersion, package.TotalDownloads.ToString(), package.Description ?? "");
+            table.AddRow(Markup.Escape(package.Name), Markup.Escape(package.LatestVersion), package.TotalDownloads.ToString(), Markup.Escape(package.Description ?? ""));
         }
         AnsiConsole.Write(table);
         return 0;
