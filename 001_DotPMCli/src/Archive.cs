@@ -46,7 +46,7 @@ public static class Archive
         TarFile.ExtractToDirectory(gunzip, destinationDirectory, overwriteFiles: true);
     }
 
-    private static void CopyFiltered(string sourceDir, string destDir)
+    private static void CopyFiltered(string sourceDir, string destDir, bool atRoot = true)
     {
         foreach (var entry in Directory.EnumerateFileSystemEntries(sourceDir))
         {
@@ -57,9 +57,9 @@ public static class Archive
                     continue;
                 var subDest = Path.Combine(destDir, name);
                 Directory.CreateDirectory(subDest);
-                CopyFiltered(entry, subDest);
+                CopyFiltered(entry, subDest, atRoot: false);
             }
-            else if (name != LockFileName)
+            else if (!atRoot || name != LockFileName)
             {
                 // Idempotent; the directory already exists from the caller.
                 Directory.CreateDirectory(destDir);

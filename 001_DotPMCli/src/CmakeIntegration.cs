@@ -126,8 +126,7 @@ public static class CmakeIntegration
             var aliasName = $"dotpm::{pkg.Name}";
             linkTargets.Add(aliasName);
 
-            var buildable = pkg.Manifest.Build.Sources.Count > 0
-                || PackageHasSourceFiles(packageRoot, pkg.Manifest.Build);
+            var buildable = PackageHasSourceFiles(packageRoot, pkg.Manifest.Build);
 
             var includeVisibility = "INTERFACE";
             var linkVisibility = "INTERFACE";
@@ -204,8 +203,7 @@ public static class CmakeIntegration
             sb.AppendLine(")");
             sb.AppendLine("add_library(dotpm::all ALIAS dotpm_all)");
             var allIncludeDirs = projectIncludeDirs
-                .Concat(packages.SelectMany(p => ResolveIncludeDirs(Path.GetFullPath(p.Dir), p.Manifest.Build)))
-                .Select(ToCmakePath)
+                .Concat(packages.SelectMany(p => ResolveIncludeDirs(Path.GetFullPath(p.Dir), p.Manifest.Build).Select(ToCmakePath)))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -244,6 +242,10 @@ public static class CmakeIntegration
                     sb.AppendLine($"  {includeDir}");
                 sb.AppendLine(")");
             }
+
+            // Header-only packages keep their defines, libraries and link dirs on their own INTERFACE targets.
+            if (linkTargets.Count > 0)
+                sb.AppendLine($"target_link_libraries(dotpm_all INTERFACE {string.Join(" ", linkTargets)})");
         }
 
         sb.AppendLine();
@@ -307,8 +309,11 @@ public static class CmakeIntegration
             yield return Path.GetFullPath(file);
     }
 
-    /// <summary>CMake arguments parse both `/` and `\` fine, but `/` avoids any escaping headache.</summary>
-    private static string ToCmakePath(string path) => path.Replace('\\', '/');
+    /// <summary>
+    /// CMake arguments parse both `/` and `\` fine, but `/` avoids any escaping headache. A path with a space is
+    /// quoted so that it stays one argument.
+    /// </summary>
+    private static string ToCmakePath(string path) => EscapeCmakeArg(path.Replace('\\', '/'));
 
     /// <summary>Quotes a CMake argument only if it contains a space (defines like `DEBUG=1` need none).</summary>
     private static string EscapeCmakeArg(string value)

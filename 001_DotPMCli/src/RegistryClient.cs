@@ -89,9 +89,16 @@ public sealed class RegistryClient : IDisposable
     private static async Task ThrowIfError(HttpResponseMessage response, CancellationToken ct)
     {
         if (response.IsSuccessStatusCode) return;
-        // Error bodies are read without the NodaTime options; if the body has no error message the
-        // status code is reported instead.
-        ApiErrorResponse? error = await response.Content.ReadFromJsonAsync<ApiErrorResponse>(ct);
+        // Error bodies are read without the NodaTime options; if the body is not JSON or has no error
+        // message (a gateway's error page, say) the status code is reported instead.
+        ApiErrorResponse? error = null;
+        try
+        {
+            error = await response.Content.ReadFromJsonAsync<ApiErrorResponse>(ct);
+        }
+        catch (JsonException)
+        {
+        }
         throw new RegistryException(error?.Error ?? $"Registry request failed with status {(int)response.StatusCode}.");
     }
 

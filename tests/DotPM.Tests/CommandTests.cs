@@ -29,11 +29,12 @@ public class CommandTests
     public void InitCmake_ScaffoldsProject_AndAbortsOverExistingFiles()
     {
         using var sandbox = new Sandbox();
-        string dir = sandbox.Dir("App");
+        string dir = sandbox.Dir("My App");
 
         Assert.Equal(0, sandbox.Dotpm(dir, "init", "--cmake").Exit);
 
-        Assert.Contains("project(app C)", File.ReadAllText(Path.Combine(dir, "CMakeLists.txt")));
+        Assert.Contains("project(my_app C)", File.ReadAllText(Path.Combine(dir, "CMakeLists.txt")));
+        Assert.Contains("add_executable(my_app src/main.c)", File.ReadAllText(Path.Combine(dir, "CMakeLists.txt")));
         Assert.Contains("\"toolchainFile\"", File.ReadAllText(Path.Combine(dir, "CMakePresets.json")));
         Assert.Contains("int main(void)", File.ReadAllText(Path.Combine(dir, "src", "main.c")));
         Assert.Contains("DotC-Toolchain.cmake", File.ReadAllText(Path.Combine(dir, "dotpm-toolchain.cmake")));

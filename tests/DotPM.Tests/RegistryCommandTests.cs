@@ -48,6 +48,10 @@ public sealed class RegistryCommandTests : IDisposable
     {
         string credentials = Path.Combine(_sandbox.Home, ".dotpm", "credentials.toml");
 
+        var (mistyped, notFound) = _sandbox.Dotpm(_sandbox.Root, "login", _registry.ApiKey, "--registry", _registry.Url + "/nothing");
+        Assert.Equal(1, mistyped);
+        Assert.Contains("status 404.", notFound);
+
         var (rejected, output) = _sandbox.Dotpm(_sandbox.Root, "login", "dpm_wrong");
         Assert.Equal(1, rejected);
         Assert.Contains("rejected", output);

@@ -97,7 +97,8 @@ public sealed class InitCommand : Command<InitSettings>
     {
         var files = new Dictionary<string, string>
         {
-            ["CMakeLists.txt"] = BuildCmakeLists(name),
+            // CMake project and target names can't hold a space.
+            ["CMakeLists.txt"] = BuildCmakeLists(name.Replace(' ', '_')),
             ["CMakePresets.json"] = BuildPresets(),
             [Path.Combine("src", "main.c")] = BuildMainC(name),
             ["dotpm-toolchain.cmake"] = ToolchainScript,
