@@ -103,13 +103,11 @@ public static class CmakeIntegration
         sb.AppendLine("endif()");
         sb.AppendLine();
 
-        var rootInclude = new List<string>();
+        var projectIncludeDirs = new List<string>();
         foreach (var dir in rootManifest.Build.IncludeDirs)
-            rootInclude.Add(ToCmakePath(Path.GetFullPath(Path.Combine(projectFullPath, dir))));
+            projectIncludeDirs.Add(ToCmakePath(Path.GetFullPath(Path.Combine(projectFullPath, dir))));
         if (rootManifest.Build.IncludeDir is not null)
-            rootInclude.Add(ToCmakePath(Path.GetFullPath(Path.Combine(projectFullPath, rootManifest.Build.IncludeDir))));
-
-        var projectIncludeDirs = new List<string>(rootInclude);
+            projectIncludeDirs.Add(ToCmakePath(Path.GetFullPath(Path.Combine(projectFullPath, rootManifest.Build.IncludeDir))));
 
         var linkTargets = new List<string>();
         var sources = new List<string>();

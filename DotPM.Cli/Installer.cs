@@ -83,9 +83,7 @@ public static class Installer
             DotPM.Core.Api.PackageDetail? detail = await client.GetPackageAsync(name);
             if (detail is null) return null;
 
-            List<PackageCandidate> candidates = [];
-            candidates.AddRange(detail.Versions.Select(v => new PackageCandidate(v.Version, v.Dependencies, v.Sha256, v.Yanked)));
-            return candidates;
+            return detail.Versions.Select(v => new PackageCandidate(v.Version, v.Dependencies, v.Sha256, v.Yanked)).ToList();
         };
 
     private static async Task DownloadAsync(RegistryClient client, string name, ResolvedPackage package, string packagesRoot, CancellationToken cancellationToken)

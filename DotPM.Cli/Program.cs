@@ -8,15 +8,15 @@ using Spectre.Console.Cli;
 if (AnsiConsole.Profile.Width <= 0) AnsiConsole.Profile.Width = 120;
 
 // --version: bare argv[1] only. Must not break `dotpm <cmd> --version`.
-if (args is [var a1] && (a1 == "--version" || a1 == "-v"))
+if (args is [var arg] && (arg == "--version" || arg == "-v"))
 {
     // Falls back from the informational version to the assembly version, then to "0.0.0", so the
     // split below never sees null.
-    var v = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
-            ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()
+    var version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString()
             ?? "0.0.0";
     // Informational version can carry a "+sha" SourceLink suffix; keep it clean.
-    Console.WriteLine($"dotpm {v.Split('+')[0]}");
+    Console.WriteLine($"dotpm {version.Split('+')[0]}");
     // Exits before the CommandApp is built, so the flag never reaches the command parser.
     return 0;
 }

@@ -35,7 +35,7 @@ public static class TomlManifestSerializer
     /// <summary>Parses a <c>dotpm.toml</c> document from its raw text.</summary>
     public static PackageManifest Parse(string toml)
     {
-        var root = Tomlyn.TomlSerializer.Deserialize<TomlTable>(toml)
+        var root = TomlSerializer.Deserialize<TomlTable>(toml)
                    ?? throw new FormatException("dotpm.toml is empty.");
 
         // The table is required. A "package" key holding anything other than a table is rejected
@@ -131,7 +131,7 @@ public static class TomlManifestSerializer
         if (manifest.Build.LibDirs.Count > 0) build["lib-dirs"] = WriteStringArray(manifest.Build.LibDirs);
         if (build.Count > 0) root["build"] = build;
 
-        return Tomlyn.TomlSerializer.Serialize(root);
+        return TomlSerializer.Serialize(root);
     }
 
     private static string RequireString(TomlTable table, string key)
