@@ -247,7 +247,7 @@ public static class CmakeIntegration
         }
 
         sb.AppendLine();
-        sb.AppendLine($"set(dotpm_PACKAGES_DIR {ToCmakePath(Path.Combine(projectFullPath, "dotpm_packages"))})");
+        sb.AppendLine($"set(dotpm_PACKAGES_DIR {ToCmakePath(Path.Combine(projectFullPath, Installer.PackagesDir))})");
         sb.AppendLine($"set(dotpm_LIBRARIES {string.Join(" ", linkTargets)})");
         sb.AppendLine($"set(dotpm_INCLUDE_DIRS {string.Join(" ", projectIncludeDirs.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))})");
 
@@ -257,13 +257,13 @@ public static class CmakeIntegration
     private static List<InstalledPackage> LoadInstalledPackages(string projectDir)
     {
         var result = new List<InstalledPackage>();
-        var packagesDir = Path.Combine(projectDir, "dotpm_packages");
+        var packagesDir = Path.Combine(projectDir, Installer.PackagesDir);
         if (!Directory.Exists(packagesDir))
             return result;
 
         foreach (var dir in Directory.EnumerateDirectories(packagesDir))
         {
-            var manifestPath = Path.Combine(dir, "dotpm.toml");
+            var manifestPath = Path.Combine(dir, TomlManifestSerializer.FileName);
             if (!File.Exists(manifestPath))
                 continue;
             var manifest = TomlManifestSerializer.Parse(File.ReadAllText(manifestPath));

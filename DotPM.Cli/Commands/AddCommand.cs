@@ -22,7 +22,7 @@ public sealed class AddCommand : AsyncCommand<AddSettings>
 {
     protected override async Task<int> ExecuteAsync(CommandContext context, AddSettings settings, CancellationToken cancellationToken)
     {
-        string manifestPath = Path.Combine(Directory.GetCurrentDirectory(), "dotpm.toml");
+        string manifestPath = Path.Combine(Directory.GetCurrentDirectory(), TomlManifestSerializer.FileName);
         if (!File.Exists(manifestPath))
         {
             AnsiConsole.MarkupLine("[red]No dotpm.toml found. Run 'dotpm init' first.[/]");

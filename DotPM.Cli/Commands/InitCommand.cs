@@ -57,7 +57,7 @@ public sealed class InitCommand : Command<InitSettings>
     protected override int Execute(CommandContext context, InitSettings settings, CancellationToken cancellationToken)
     {
         var projectDir = Directory.GetCurrentDirectory();
-        var manifestPath = Path.Combine(projectDir, "dotpm.toml");
+        var manifestPath = Path.Combine(projectDir, TomlManifestSerializer.FileName);
         if (File.Exists(manifestPath))
         {
             AnsiConsole.MarkupLine("[red]dotpm.toml already exists.[/]");
@@ -101,7 +101,7 @@ public sealed class InitCommand : Command<InitSettings>
             ["CMakeLists.txt"] = BuildCmakeLists(name.Replace(' ', '_')),
             ["CMakePresets.json"] = BuildPresets(),
             [Path.Combine("src", "main.c")] = BuildMainC(name),
-            ["dotpm-toolchain.cmake"] = ToolchainScript,
+            [CmakeIntegration.ToolchainFileName] = ToolchainScript,
         };
 
         var existentPaths = files.Keys.Where(relativePath => File.Exists(Path.Combine(projectDir, relativePath))).ToList();

@@ -13,7 +13,7 @@ public sealed class InstallCommand : AsyncCommand<RegistrySettings>
 {
     protected override async Task<int> ExecuteAsync(CommandContext context, RegistrySettings settings, CancellationToken cancellationToken)
     {
-        var manifestPath = Path.Combine(Directory.GetCurrentDirectory(), "dotpm.toml");
+        var manifestPath = Path.Combine(Directory.GetCurrentDirectory(), TomlManifestSerializer.FileName);
         if (!File.Exists(manifestPath))
         {
             AnsiConsole.MarkupLine("[red]No dotpm.toml found. Run 'dotpm init' first.[/]");

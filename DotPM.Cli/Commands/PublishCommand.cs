@@ -18,7 +18,7 @@ public sealed class PublishCommand : AsyncCommand<PublishSettings>
     protected override async Task<int> ExecuteAsync(CommandContext context, PublishSettings settings, CancellationToken cancellationToken)
     {
         var projectDir = Path.GetFullPath(settings.Dir);
-        var manifestPath = Path.Combine(projectDir, "dotpm.toml");
+        var manifestPath = Path.Combine(projectDir, TomlManifestSerializer.FileName);
         if (!File.Exists(manifestPath))
         {
             AnsiConsole.MarkupLine($"[red]No dotpm.toml found in {projectDir}.[/]");

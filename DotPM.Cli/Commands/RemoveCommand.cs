@@ -14,7 +14,7 @@ public sealed class RemoveCommand : Command<RemoveSettings>
 {
     protected override int Execute(CommandContext context, RemoveSettings settings, CancellationToken cancellationToken)
     {
-        var manifestPath = Path.Combine(Directory.GetCurrentDirectory(), "dotpm.toml");
+        var manifestPath = Path.Combine(Directory.GetCurrentDirectory(), TomlManifestSerializer.FileName);
         if (!File.Exists(manifestPath))
         {
             AnsiConsole.MarkupLine("[red]No dotpm.toml found.[/]");
